@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Runtime.InteropServices;
 
-using Microsoft.Practices.Unity;
 using Microsoft.Practices.Composite.Events;
 
 using Win7UI.Infrastructure;
