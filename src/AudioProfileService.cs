@@ -68,8 +68,8 @@ namespace Prism.Modules.Audio
             {
 
                 // Subscribing happens before the fields are set, so a notification arriving this
-                // early compares against an address that is not yet filled in and a handler table
-                // that is still empty, and it is dropped.
+                // early meets an address that is not yet filled in or a handler table that is still
+                // empty, and it is dropped.
                 action = CommApi.BtTrayDispatcher.Subscribe(this);
 
                 // Every link starts as disconnected until the status replies arrive; these writes
@@ -315,9 +315,10 @@ namespace Prism.Modules.Audio
             }
 
             AudioEvent evt = (AudioEvent)Marshal.PtrToStructure(param, typeof(AudioEvent));
-            // Events raised for other paired devices, or not tagged with the UI flag, are ignored,
-            // so each service instance only tracks its own device's address.
-            if (evt.flag != AudioUtil.AUDIO_FLAG_UI || !evt.addr.rgBytes.SequenceEqual<byte>(addr.rgBytes))
+            // Events raised for other paired devices, or not tagged with the UI flag, or arriving
+            // before the address is set, are ignored, so each service instance only tracks its own
+            // device's address.
+            if (evt.flag != AudioUtil.AUDIO_FLAG_UI || addr.rgBytes == null || !evt.addr.rgBytes.SequenceEqual<byte>(addr.rgBytes))
             {
                 return;
             }

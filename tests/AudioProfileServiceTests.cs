@@ -138,12 +138,17 @@ public class AudioProfileServiceTests : IDisposable
     [Fact]
     public void TrayEvents_ForAnotherServiceTypeSizeFlagAddressOrState_ChangeNothing()
     {
-        Notify(AudioUtil.AUDIO_HF_TERMINAL, AudioUtil.AUDIO_CONNTECTED, TrayGuid);
-        Notify(AudioUtil.AUDIO_HF_TERMINAL, AudioUtil.AUDIO_CONNTECTED, CombineGuid, eventType: 2);
-        Notify(AudioUtil.AUDIO_HF_TERMINAL, AudioUtil.AUDIO_CONNTECTED, CombineGuid, sizeLess: 1);
-        Notify(AudioUtil.AUDIO_HF_TERMINAL, AudioUtil.AUDIO_CONNTECTED, CombineGuid, flag: 0);
-        Notify(AudioUtil.AUDIO_HF_TERMINAL, AudioUtil.AUDIO_CONNTECTED, CombineGuid, addr: new byte[] { 1, 2, 3, 4, 5, 7, 0, 0 });
-        Notify(AudioUtil.AUDIO_HF_TERMINAL, 9, CombineGuid);
+        // A second service subscribed as InitializeService does first, before its address is set,
+        // drops every event too.
+        using (CommApi.BtTrayDispatcher.Subscribe(new AudioProfileService(new EventAggregator())))
+        {
+            Notify(AudioUtil.AUDIO_HF_TERMINAL, AudioUtil.AUDIO_CONNTECTED, TrayGuid);
+            Notify(AudioUtil.AUDIO_HF_TERMINAL, AudioUtil.AUDIO_CONNTECTED, CombineGuid, eventType: 2);
+            Notify(AudioUtil.AUDIO_HF_TERMINAL, AudioUtil.AUDIO_CONNTECTED, CombineGuid, sizeLess: 1);
+            Notify(AudioUtil.AUDIO_HF_TERMINAL, AudioUtil.AUDIO_CONNTECTED, CombineGuid, flag: 0);
+            Notify(AudioUtil.AUDIO_HF_TERMINAL, AudioUtil.AUDIO_CONNTECTED, CombineGuid, addr: new byte[] { 1, 2, 3, 4, 5, 7, 0, 0 });
+            Notify(AudioUtil.AUDIO_HF_TERMINAL, 9, CombineGuid);
+        }
         Assert.Equal(DeviceConnectionStatus.DEVCIE_STATE_DISCONNECT, service.HFStatus);
         Assert.Equal(0, changes.Values.Sum());
         Assert.Empty(views);
