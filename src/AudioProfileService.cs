@@ -116,8 +116,7 @@ namespace Prism.Modules.Audio
         {
             Logging.Info("Invoke AudioProfileService::InitializeStatus().");
             // 1. Audio SRC.
-            AudioCmd srcCmd;
-            srcCmd = new AudioCmd();
+            AudioCmd srcCmd = new AudioCmd();
             srcCmd.flag = AudioUtil.AUDIO_FLAG_UI;
             srcCmd.operation = AudioUtil.AUDIO_GETSTATUS;
             srcCmd.audioId = AudioUtil.AUDIO_SRC;
@@ -125,8 +124,7 @@ namespace Prism.Modules.Audio
             SendCmd(srcCmd);
 
             // 2. a2dp sink
-            AudioCmd snkCmd;
-            snkCmd = new AudioCmd();
+            AudioCmd snkCmd = new AudioCmd();
             snkCmd.flag = AudioUtil.AUDIO_FLAG_UI;
             snkCmd.operation = AudioUtil.AUDIO_GETSTATUS;
             snkCmd.audioId = AudioUtil.AUDIO_SINK;
@@ -134,8 +132,7 @@ namespace Prism.Modules.Audio
             SendCmd(snkCmd);
 
             // 3. HF
-            AudioCmd hfCmd;
-            hfCmd = new AudioCmd();
+            AudioCmd hfCmd = new AudioCmd();
             hfCmd.flag = AudioUtil.AUDIO_FLAG_UI;
             hfCmd.operation = AudioUtil.AUDIO_GETSTATUS;
             hfCmd.audioId = AudioUtil.AUDIO_HF_TERMINAL;
@@ -207,8 +204,7 @@ namespace Prism.Modules.Audio
         /// </summary>
         public void ConnectAudioSrc()
         {
-            AudioCmd srcCmd;
-            srcCmd = new AudioCmd();
+            AudioCmd srcCmd = new AudioCmd();
             srcCmd.flag = AudioUtil.AUDIO_FLAG_UI;
             srcCmd.operation = AudioUtil.AUDIO_CONNECT;
             srcCmd.audioId = AudioUtil.AUDIO_SRC;
@@ -218,8 +214,7 @@ namespace Prism.Modules.Audio
 
         public void DisconnectAudioSrc()
         {
-            AudioCmd srcCmd;
-            srcCmd = new AudioCmd();
+            AudioCmd srcCmd = new AudioCmd();
             srcCmd.flag = AudioUtil.AUDIO_FLAG_UI;
             srcCmd.operation = AudioUtil.AUDIO_DISCONNECT;
             srcCmd.audioId = AudioUtil.AUDIO_SRC;
@@ -229,8 +224,7 @@ namespace Prism.Modules.Audio
 
         public void ConnectA2dpSnk()
         {
-            AudioCmd snkCmd;
-            snkCmd = new AudioCmd();
+            AudioCmd snkCmd = new AudioCmd();
             snkCmd.flag = AudioUtil.AUDIO_FLAG_UI;
             snkCmd.operation = AudioUtil.AUDIO_CONNECT;
             snkCmd.audioId = AudioUtil.AUDIO_SINK;
@@ -240,8 +234,7 @@ namespace Prism.Modules.Audio
 
         public void DisconnectA2dpSnk()
         {
-            AudioCmd snkCmd;
-            snkCmd = new AudioCmd();
+            AudioCmd snkCmd = new AudioCmd();
             snkCmd.flag = AudioUtil.AUDIO_FLAG_UI;
             snkCmd.operation = AudioUtil.AUDIO_DISCONNECT;
             snkCmd.audioId = AudioUtil.AUDIO_SINK;
@@ -251,8 +244,7 @@ namespace Prism.Modules.Audio
 
         public void ConnectHF()
         {
-            AudioCmd hfCmd;
-            hfCmd = new AudioCmd();
+            AudioCmd hfCmd = new AudioCmd();
             hfCmd.flag = AudioUtil.AUDIO_FLAG_UI;
             hfCmd.operation = AudioUtil.AUDIO_CONNECT;
             hfCmd.audioId = AudioUtil.AUDIO_HF_TERMINAL;
@@ -262,8 +254,7 @@ namespace Prism.Modules.Audio
 
         public void DisconnectHF()
         {
-            AudioCmd hfCmd;
-            hfCmd = new AudioCmd();
+            AudioCmd hfCmd = new AudioCmd();
             hfCmd.flag = AudioUtil.AUDIO_FLAG_UI;
             hfCmd.operation = AudioUtil.AUDIO_DISCONNECT;
             hfCmd.audioId = AudioUtil.AUDIO_HF_TERMINAL;
