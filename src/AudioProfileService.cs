@@ -309,7 +309,7 @@ namespace Prism.Modules.Audio
             // Events raised for other paired devices, or not tagged with the UI flag, or arriving
             // before the address is set, are ignored, so each service instance only tracks its own
             // device's address.
-            if (evt.flag != AudioUtil.AUDIO_FLAG_UI || addr.rgBytes == null || !evt.addr.rgBytes.SequenceEqual<byte>(addr.rgBytes))
+            if (evt.flag != AudioUtil.AUDIO_FLAG_UI || addr.rgBytes == null || !evt.addr.rgBytes.SequenceEqual(addr.rgBytes))
             {
                 return;
             }
