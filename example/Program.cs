@@ -52,7 +52,7 @@ public static class Program
                 break;
             case AudioUtil.AUDIO_CONNECT:
                 Answer(cmd, AudioUtil.AUDIO_CONNECTING);
-                Answer(cmd, AudioUtil.AUDIO_CONNTECTED);
+                Answer(cmd, AudioUtil.AUDIO_CONNECTED);
                 break;
             case AudioUtil.AUDIO_DISCONNECT:
                 Answer(cmd, AudioUtil.AUDIO_DISCONNECTED);

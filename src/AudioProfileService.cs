@@ -92,15 +92,15 @@ namespace Prism.Modules.Audio
             Logging.Info("Invoke AudioProfileService::Initialize().");
             // Each key packs the link id shifted left by four with one status, for example link 2
             // connected as 1 gives 0x21; this assumes status values stay below 16.
-            base.RegisterEventHandler(AudioUtil.AUDIO_SRC << 4 | AudioUtil.AUDIO_CONNTECTED, this.OnAudioSrcConnected);
+            base.RegisterEventHandler(AudioUtil.AUDIO_SRC << 4 | AudioUtil.AUDIO_CONNECTED, this.OnAudioSrcConnected);
             base.RegisterEventHandler(AudioUtil.AUDIO_SRC << 4 | AudioUtil.AUDIO_DISCONNECTED, this.OnAudioSrcDisconnected);
             base.RegisterEventHandler(AudioUtil.AUDIO_SRC << 4 | AudioUtil.AUDIO_CONNECTING, this.OnAudioSrcConnecting);
 
-            base.RegisterEventHandler(AudioUtil.AUDIO_SINK << 4 | AudioUtil.AUDIO_CONNTECTED, this.OnA2dpSnkConnected);
+            base.RegisterEventHandler(AudioUtil.AUDIO_SINK << 4 | AudioUtil.AUDIO_CONNECTED, this.OnA2dpSnkConnected);
             base.RegisterEventHandler(AudioUtil.AUDIO_SINK << 4 | AudioUtil.AUDIO_DISCONNECTED, this.OnA2dpSnkDisconnected);
             base.RegisterEventHandler(AudioUtil.AUDIO_SINK << 4 | AudioUtil.AUDIO_CONNECTING, this.OnA2dpSnkConnecting);
 
-            base.RegisterEventHandler(AudioUtil.AUDIO_HF_TERMINAL << 4 | AudioUtil.AUDIO_CONNTECTED, this.OnHFConnected);
+            base.RegisterEventHandler(AudioUtil.AUDIO_HF_TERMINAL << 4 | AudioUtil.AUDIO_CONNECTED, this.OnHFConnected);
             base.RegisterEventHandler(AudioUtil.AUDIO_HF_TERMINAL << 4 | AudioUtil.AUDIO_DISCONNECTED, this.OnHFDisconnected);
             base.RegisterEventHandler(AudioUtil.AUDIO_HF_TERMINAL << 4 | AudioUtil.AUDIO_CONNECTING, this.OnHFConnecting);
             // Status queries are sent only after every handler is registered, so the replies to

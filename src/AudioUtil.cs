@@ -13,7 +13,7 @@ namespace Prism.Modules.Audio
 
         // Link states; each stays below 16, as the handler keys need.
         public const int AUDIO_DISCONNECTED = 0;
-        public const int AUDIO_CONNTECTED = 1;
+        public const int AUDIO_CONNECTED = 1;
         public const int AUDIO_CONNECTING = 2;
 
         // Operations.

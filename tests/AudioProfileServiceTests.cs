@@ -124,7 +124,7 @@ public class AudioProfileServiceTests : IDisposable
         Assert.Equal(1, changes[audioId]);
         Assert.Empty(views);
 
-        Notify(audioId, AudioUtil.AUDIO_CONNTECTED, CombineGuid);
+        Notify(audioId, AudioUtil.AUDIO_CONNECTED, CombineGuid);
         Assert.Equal(DeviceConnectionStatus.DEVCIE_STATE_CONNECTED, Statuses()[index]);
         Assert.Equal(new[] { "endConnecting" }, views);
 
@@ -142,11 +142,11 @@ public class AudioProfileServiceTests : IDisposable
         // drops every event too.
         using (CommApi.BtTrayDispatcher.Subscribe(new AudioProfileService(new EventAggregator())))
         {
-            Notify(AudioUtil.AUDIO_HF_TERMINAL, AudioUtil.AUDIO_CONNTECTED, TrayGuid);
-            Notify(AudioUtil.AUDIO_HF_TERMINAL, AudioUtil.AUDIO_CONNTECTED, CombineGuid, eventType: 2);
-            Notify(AudioUtil.AUDIO_HF_TERMINAL, AudioUtil.AUDIO_CONNTECTED, CombineGuid, sizeLess: 1);
-            Notify(AudioUtil.AUDIO_HF_TERMINAL, AudioUtil.AUDIO_CONNTECTED, CombineGuid, flag: 0);
-            Notify(AudioUtil.AUDIO_HF_TERMINAL, AudioUtil.AUDIO_CONNTECTED, CombineGuid, addr: new byte[] { 1, 2, 3, 4, 5, 7, 0, 0 });
+            Notify(AudioUtil.AUDIO_HF_TERMINAL, AudioUtil.AUDIO_CONNECTED, TrayGuid);
+            Notify(AudioUtil.AUDIO_HF_TERMINAL, AudioUtil.AUDIO_CONNECTED, CombineGuid, eventType: 2);
+            Notify(AudioUtil.AUDIO_HF_TERMINAL, AudioUtil.AUDIO_CONNECTED, CombineGuid, sizeLess: 1);
+            Notify(AudioUtil.AUDIO_HF_TERMINAL, AudioUtil.AUDIO_CONNECTED, CombineGuid, flag: 0);
+            Notify(AudioUtil.AUDIO_HF_TERMINAL, AudioUtil.AUDIO_CONNECTED, CombineGuid, addr: new byte[] { 1, 2, 3, 4, 5, 7, 0, 0 });
             Notify(AudioUtil.AUDIO_HF_TERMINAL, 9, CombineGuid);
         }
         Assert.Equal(DeviceConnectionStatus.DEVCIE_STATE_DISCONNECT, service.HFStatus);
